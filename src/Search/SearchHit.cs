@@ -1,0 +1,3 @@
+namespace CalsaZa.Core.Search;
+
+public sealed record SearchHit(string Path, DateTime Time, string Tags);

@@ -1,0 +1,15 @@
+namespace CalsaZa.Core.Studio;
+
+/// <summary>
+/// Stable export data for one committed Studio revision: the redacted bitmap plus its
+/// annotations. Width and height match <paramref name="Bgra"/>'s in-memory rows.
+/// </summary>
+public sealed record RedactedImage(
+    byte[] Bgra,
+    int Width,
+    int Height,
+    double Dpi)
+{
+    public System.Collections.Immutable.ImmutableArray<global::CalsaZa.Core.Studio.Annotation> Annotations { get; init; } =
+        System.Collections.Immutable.ImmutableArray<global::CalsaZa.Core.Studio.Annotation>.Empty;
+}

@@ -1,0 +1,3 @@
+namespace CalsaZa.Core.Studio;
+
+public readonly record struct ShadowLayer(double OffsetYPx, double SigmaPx, double Alpha);
