@@ -188,11 +188,3 @@ internal sealed class StickyDetector
         return difference <= 2L * pixels;
     }
 }
-
-public readonly record struct StitchStep(
-    bool Advanced,
-    int Dy,
-    int Height,
-    bool Capped,
-    long CpuTimestampTicks,
-    bool Lost);

@@ -120,44 +120,44 @@ public sealed class SettingsStore
                 IdleTrim = ReadBool(root, TrimField, AppSettings.Default.IdleTrim),
                 CloseToTray = ReadBool(root, CloseToTrayField, AppSettings.Default.CloseToTray),
                 CloudAi = ReadBool(root, CloudAiField, AppSettings.Default.CloudAi),
-                ShareTargets = ReadShareTargets(root)
-            };
-            loaded.OcrLanguage = ReadString(root, OcrLanguageField,
-                IsLanguageTag) ?? "Auto";
-            loaded.SaveDirectory = ReadString(root, SaveDirectoryField,
-                IsSaveDirectory) ?? string.Empty;
-            loaded.AutoSaveOriginal = ReadBool(root, AutoSaveField,
-                AppSettings.Default.AutoSaveOriginal);
-            loaded.AskToSaveOnNewCapture = ReadBool(root, AskToSaveField,
-                AppSettings.Default.AskToSaveOnNewCapture);
-            loaded.RememberStudioStyle = ReadBool(root, RememberField,
-                AppSettings.Default.RememberStudioStyle);
-            loaded.StudioLaunchMode = ReadString(root, LaunchField,
-                static mode => mode == "Raw") ?? "Beautified";
-            loaded.LastStudioStyle = ReadStyle(root);
-            loaded.LastStudioLogo = ReadBool(root, LogoField, false);
-            loaded.AiMaskEntities = ReadBool(root, MaskField, AppSettings.Default.AiMaskEntities);
-            loaded.AiTables = ReadBool(root, TablesField, AppSettings.Default.AiTables);
-            loaded.AiCode = ReadBool(root, CodeField, AppSettings.Default.AiCode);
-            loaded.AiCustomEndpoint = ReadBool(root, CustomEndpointField,
-                AppSettings.Default.AiCustomEndpoint);
-            loaded.OcrSecondLanguage = ReadString(root, SecondLanguageField,
-                IsLanguageTag) ?? string.Empty;
-            loaded.WindowCaptureHotkey = ReadHotkey(root, WindowHotkeyField, "Alt + PrintScreen");
-            loaded.ActivationFailures = Math.Clamp(
-                Whole(root, ActivationFailuresField, 0), 0, MaxActivationFailures);
-            loaded.ActivationRetryAt = root.TryGetProperty(ActivationRetryField, out JsonElement retry)
+                ShareTargets = ReadShareTargets(root),
+                OcrLanguage = ReadString(root, OcrLanguageField,
+                IsLanguageTag) ?? "Auto",
+                SaveDirectory = ReadString(root, SaveDirectoryField,
+                IsSaveDirectory) ?? string.Empty,
+                AutoSaveOriginal = ReadBool(root, AutoSaveField,
+                AppSettings.Default.AutoSaveOriginal),
+                AskToSaveOnNewCapture = ReadBool(root, AskToSaveField,
+                AppSettings.Default.AskToSaveOnNewCapture),
+                RememberStudioStyle = ReadBool(root, RememberField,
+                AppSettings.Default.RememberStudioStyle),
+                StudioLaunchMode = ReadString(root, LaunchField,
+                static mode => mode == "Raw") ?? "Beautified",
+                LastStudioStyle = ReadStyle(root),
+                LastStudioLogo = ReadBool(root, LogoField, false),
+                AiMaskEntities = ReadBool(root, MaskField, AppSettings.Default.AiMaskEntities),
+                AiTables = ReadBool(root, TablesField, AppSettings.Default.AiTables),
+                AiCode = ReadBool(root, CodeField, AppSettings.Default.AiCode),
+                AiCustomEndpoint = ReadBool(root, CustomEndpointField,
+                AppSettings.Default.AiCustomEndpoint),
+                OcrSecondLanguage = ReadString(root, SecondLanguageField,
+                IsLanguageTag) ?? string.Empty,
+                WindowCaptureHotkey = ReadHotkey(root, WindowHotkeyField, "Alt + PrintScreen"),
+                ActivationFailures = Math.Clamp(
+                Whole(root, ActivationFailuresField, 0), 0, MaxActivationFailures),
+                ActivationRetryAt = root.TryGetProperty(ActivationRetryField, out JsonElement retry)
                 && retry.ValueKind == JsonValueKind.String && retry.TryGetDateTime(
                     out DateTime retryTime)
                     && retryTime.Kind == DateTimeKind.Utc
                     ? retryTime
-                    : null;
-            loaded.EditableCopyDisclosed = ReadBool(root, EditableCopyField,
-                AppSettings.Default.EditableCopyDisclosed);
-            loaded.OcrEngine = ReadString(root, OcrEngineField, static engine =>
-                engine is "Universal" or "Windows") ?? AppSettings.Default.OcrEngine;
-            loaded.OcrPrimaryLanguages = ReadPrimaryLanguages(root);
-            loaded.SearchIndex = ReadBool(root, SearchIndexField, AppSettings.Default.SearchIndex);
+                    : null,
+                EditableCopyDisclosed = ReadBool(root, EditableCopyField,
+                AppSettings.Default.EditableCopyDisclosed),
+                OcrEngine = ReadString(root, OcrEngineField, static engine =>
+                engine is "Universal" or "Windows") ?? AppSettings.Default.OcrEngine,
+                OcrPrimaryLanguages = ReadPrimaryLanguages(root),
+                SearchIndex = ReadBool(root, SearchIndexField, AppSettings.Default.SearchIndex)
+            };
             return loaded;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
