@@ -151,7 +151,7 @@ public static class AiTransform
             writer.WriteEndObject();
         }
 
-        return sent == 0 || body.WrittenCount > MaxBodyBytes ? null : body.WrittenMemory;
+        return sent == 0 || body.WrittenCount > MaxBodyBytes ? default(ReadOnlyMemory<byte>?) : body.WrittenMemory;
     }
 
     /// <summary>The selection's lines as canonical lines: words with empty text are dropped, each word
@@ -206,7 +206,7 @@ public static class AiTransform
         if (words == 0 || words > limit) return null;
 
         var body = TextBody(op, text);
-        return body.Length > MaxBodyBytes ? null : body;
+        return body.Length > MaxBodyBytes ? default(ReadOnlyMemory<byte>?) : body;
     }
 
     /// <summary>The word bound of an operation's text form.</summary>
