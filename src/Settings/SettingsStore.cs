@@ -301,7 +301,7 @@ public sealed class SettingsStore
 
     private static T Named<T>(JsonElement value, string field, T fallback) where T : struct, Enum =>
         ReadString(value, field, text => text.Length > 0
-            && text.All(char.IsAsciiLetter) && Enum.TryParse(text, out T parsed)
+            && char.IsAsciiLetter(text[0]) && text.All(char.IsAsciiLetterOrDigit) && Enum.TryParse(text, out T parsed)
             && Enum.IsDefined(parsed)) is { } text ? Enum.Parse<T>(text) : fallback;
 
     private static int Whole(JsonElement value, string field, int fallback) =>
