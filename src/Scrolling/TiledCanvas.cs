@@ -16,7 +16,6 @@ public sealed class TiledCanvas : IDisposable
 
     public TiledCanvas(int width)
     {
-        ArgumentOutOfRangeException.ThrowIfLessThan(width, 1);
         Width = width;
         _rowBytes = checked(width * 4);
         _tile = new byte[checked(_rowBytes * TileRows)];
@@ -34,9 +33,6 @@ public sealed class TiledCanvas : IDisposable
     /// <paramref name="stride"/>-long row, below those held.</summary>
     public void Append(ReadOnlySpan<byte> rows, int stride, int count)
     {
-        ArgumentOutOfRangeException.ThrowIfLessThan(stride, _rowBytes);
-        if (rows.Length < (long)stride * (count - 1) + _rowBytes && count > 0)
-            throw new ArgumentException("The buffer is smaller than the rows it describes.", nameof(rows));
         for (var row = 0; row < count && !SpillFailed; row++)
         {
             rows.Slice(row * stride, _rowBytes).CopyTo(_tile.AsSpan((Height - _spilled) * _rowBytes));
