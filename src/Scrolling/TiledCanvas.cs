@@ -60,8 +60,9 @@ public sealed class TiledCanvas : IDisposable
             _file!.Position = (long)top * _rowBytes;
             _file.ReadExactly(destination[..(fromFile * _rowBytes)]);
         }
-        _tile.AsSpan((top + fromFile - _spilled) * _rowBytes, (count - fromFile) * _rowBytes)
-            .CopyTo(destination[(fromFile * _rowBytes)..]);
+        if (fromFile < count)
+            _tile.AsSpan((top + fromFile - _spilled) * _rowBytes, (count - fromFile) * _rowBytes)
+                .CopyTo(destination[(fromFile * _rowBytes)..]);
     }
 
     /// <summary>Closes and deletes the temporary file.</summary>

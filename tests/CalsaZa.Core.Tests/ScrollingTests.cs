@@ -38,6 +38,9 @@ public class ScrollingTests
         var stitched = new byte[image.Length];
         canvas.ReadRows(0, height, stitched);
         Assert.Equal(image, stitched);
+        var strip = new byte[width * 4 * 50];
+        canvas.ReadRows(100, 50, strip);
+        Assert.Equal(image.AsSpan(100 * width * 4, strip.Length).ToArray(), strip);
     }
 
     private static TimeSpan Ms(double milliseconds) => TimeSpan.FromMilliseconds(milliseconds);
