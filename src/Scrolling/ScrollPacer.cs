@@ -1,8 +1,7 @@
-// CalsaZa — Step 37.13 Amendment 6: the engine's own scroll-and-settle pacer.
 namespace CalsaZa.Core.Scrolling;
 
 /// <summary>
-/// The engine's own scroll-and-settle pacer (amendment 6). It decides when a scroll turn may be
+/// The engine's own scroll-and-settle pacer. It decides when a scroll turn may be
 /// sent, when a page has settled, how many notches a turn carries, and when the page has reached
 /// the bottom or the pacer should wait; convergence, ceilings and escalation stay engine-internal.
 /// </summary>

@@ -1,4 +1,3 @@
-// CalsaZa — Step 37.13 (replay): one object in, one decision out.
 namespace CalsaZa.Core.Scrolling;
 
 /// <summary>

@@ -1,4 +1,4 @@
-// CalsaZa — Phase 3-10: the search index. ONE SQLite file, FTS5.
+// The search index. ONE SQLite file, FTS5.
 // Plain P/Invoke against winsqlite3, which Windows ships as a system DLL —
 // so the app stays a single file and a bundled SQLite is never in the supply chain. Every
 // transition is BEGIN … COMMIT: a crash mid-write leaves the previous rows, or the new ones,
@@ -161,7 +161,7 @@ public sealed class SearchIndex : IDisposable
 
     // max 20. Empty for a query of nothing but noise. A row whose PNG is gone — the ring
     // reaped it — is deleted on the way past and never returned; the index heals against the
-    // engine's retention (invariant 10) without the engine knowing it exists.
+    // engine's retention without the engine knowing it exists.
     public IReadOnlyList<SearchHit> Query(string query, bool tags = false)
     {
         // BM25: FTS5's rank is bm25(), negative, lower is better — so ascending ORDER BY rank

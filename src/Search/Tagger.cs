@@ -1,4 +1,4 @@
-// CalsaZa — Phase 3-10: five tags, assigned at index time. OCR reads text and stops there;
+// Five tags, assigned at index time. OCR reads text and stops there;
 // these read the other thing in the file — what KIND of thing the text is. A heuristic table of
 // strong patterns, not a ranking: a capture is wearing a tag or it is not.
 using System.Text.RegularExpressions;
