@@ -48,17 +48,17 @@ public sealed class ScrollPacer
         }
 
         var any = lastArrival is TimeSpan t && t > burst;
-        if (any && now - lastArrival!.Value >= TimeSpan.FromMilliseconds(40))
+        if (any && now - lastArrival!.Value >= Quiet)
         {
             return SettleState.Settled;
         }
 
-        if (!any && now - burst >= TimeSpan.FromMilliseconds(300))
+        if (!any && now - burst >= NoMotionAfter)
         {
             return SettleState.NoMotion;
         }
 
-        return now - burst >= TimeSpan.FromMilliseconds(800) ? SettleState.TimedOut : SettleState.Pending;
+        return now - burst >= Timeout ? SettleState.TimedOut : SettleState.Pending;
     }
 
     /// <summary>True when a turn may be sent at <paramref name="now"/>. Waiting, at the bottom,

@@ -263,7 +263,7 @@ internal sealed class ShiftEstimator {
     private unsafe ShiftEstimate Match(int maxDy, int minOverlap, int predicted) {
         fixed (float* pa = _ma, pb = _mb, ra_ = _mra, rb_ = _mrb, qa_ = _mqa, qb_ = _mqb, pv = _v)
         fixed (float* pca = _mca, pcb = _mcb, cra_ = _mcra, crb_ = _mcrb, cqa_ = _mcqa, cqb_ = _mcqb, cv = _cv) {
-            int maxCoarseDy = (int)Math.Ceiling(maxDy / 4.0);
+            int maxCoarseDy = (int)Math.Ceiling(maxDy / (double)Coarse);
             int minCoarseOverlap = Math.Max(2, minOverlap / Coarse);
             int candidateCount = maxCoarseDy + 1;
             for (int d = 0; d < candidateCount; d++) {

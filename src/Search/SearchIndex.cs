@@ -119,7 +119,7 @@ public sealed class SearchIndex : IDisposable
         var body = OcrText.Compose(lines,
             (word, line, index) => matches.Any(match =>
                 match.Line == line && index >= match.FirstWord && index <= match.LastWord),
-            word => new string('█', Math.Max(1, word.Text.Length)), 0, "\n");
+            word => new string(OcrText.Mask, Math.Max(1, word.Text.Length)), 0, "\n");
         return Add(path, utcTime, body, Tagger.Tags(body));
     }
 

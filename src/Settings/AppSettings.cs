@@ -61,7 +61,7 @@ public sealed record AppSettings(
     public string ShareTargets { get; init; } = "";
 
     /// <summary>OCR recognition language: "Auto" or an installed language tag.</summary>
-    public string OcrLanguage { get; init; } = "Auto";
+    public string OcrLanguage { get; init; } = AutoOcrLanguage;
 
     /// <summary>
     /// Folder new captures are saved to. Empty = the default Pictures

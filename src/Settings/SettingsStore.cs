@@ -112,7 +112,7 @@ public sealed class SettingsStore
             var loaded = new AppSettings(ReadHotkey(root, HotkeyField, AppSettings.Default.AreaCaptureHotkey),
                 ReadShutterSound(root), ReadHardwareTier(root))
             {
-                ScrollingCaptureHotkey = ReadHotkey(root, ScrollingHotkeyField, "Ctrl + Shift + C"),
+                ScrollingCaptureHotkey = ReadHotkey(root, ScrollingHotkeyField, AppSettings.DefaultScrollingCaptureHotkey),
                 PreviewThumbnail = ReadBool(root, PreviewField, AppSettings.Default.PreviewThumbnail),
                 CaptureFlash = ReadBool(root, FlashField, AppSettings.Default.CaptureFlash),
                 AutoCopy = ReadBool(root, AutoCopyField, AppSettings.Default.AutoCopy),
@@ -122,7 +122,7 @@ public sealed class SettingsStore
                 CloudAi = ReadBool(root, CloudAiField, AppSettings.Default.CloudAi),
                 ShareTargets = ReadShareTargets(root),
                 OcrLanguage = ReadString(root, OcrLanguageField,
-                IsLanguageTag) ?? "Auto",
+                IsLanguageTag) ?? AppSettings.AutoOcrLanguage,
                 SaveDirectory = ReadString(root, SaveDirectoryField,
                 IsSaveDirectory) ?? string.Empty,
                 AutoSaveOriginal = ReadBool(root, AutoSaveField,
@@ -132,7 +132,7 @@ public sealed class SettingsStore
                 RememberStudioStyle = ReadBool(root, RememberField,
                 AppSettings.Default.RememberStudioStyle),
                 StudioLaunchMode = ReadString(root, LaunchField,
-                static mode => mode == "Raw") ?? "Beautified",
+                static mode => mode == AppSettings.RawLaunch) ?? AppSettings.BeautifiedLaunch,
                 LastStudioStyle = ReadStyle(root),
                 LastStudioLogo = ReadBool(root, LogoField, false),
                 AiMaskEntities = ReadBool(root, MaskField, AppSettings.Default.AiMaskEntities),
@@ -142,7 +142,7 @@ public sealed class SettingsStore
                 AppSettings.Default.AiCustomEndpoint),
                 OcrSecondLanguage = ReadString(root, SecondLanguageField,
                 IsLanguageTag) ?? string.Empty,
-                WindowCaptureHotkey = ReadHotkey(root, WindowHotkeyField, "Alt + PrintScreen"),
+                WindowCaptureHotkey = ReadHotkey(root, WindowHotkeyField, AppSettings.DefaultWindowCaptureHotkey),
                 ActivationFailures = Math.Clamp(
                 Whole(root, ActivationFailuresField, 0), 0, MaxActivationFailures),
                 ActivationRetryAt = root.TryGetProperty(ActivationRetryField, out JsonElement retry)
@@ -154,7 +154,7 @@ public sealed class SettingsStore
                 EditableCopyDisclosed = ReadBool(root, EditableCopyField,
                 AppSettings.Default.EditableCopyDisclosed),
                 OcrEngine = ReadString(root, OcrEngineField, static engine =>
-                engine is "Universal" or "Windows") ?? AppSettings.Default.OcrEngine,
+                engine is AppSettings.UniversalEngine or AppSettings.WindowsEngine) ?? AppSettings.Default.OcrEngine,
                 OcrPrimaryLanguages = ReadPrimaryLanguages(root),
                 SearchIndex = ReadBool(root, SearchIndexField, AppSettings.Default.SearchIndex)
             };
@@ -355,7 +355,7 @@ public sealed class SettingsStore
                 }
             }
         }
-        return "Auto";
+        return AppSettings.AutoHardwareTier;
     }
 
     private static bool ReadBool(JsonElement root, string field, bool fallback)
@@ -402,7 +402,7 @@ public sealed class SettingsStore
         var tags = new List<string>();
         foreach (JsonElement item in value.EnumerateArray())
         {
-            if (tags.Count == 5)
+            if (tags.Count == AppSettings.MaxPrimaryLanguages)
             {
                 break;
             }

@@ -208,7 +208,7 @@ public static class AnnotationMath
         ArgumentOutOfRangeException.ThrowIfLessThan(height, 1);
 
         var sticker = annotation.Kind == AnnotationKind.Sticker;
-        if ((int)annotation.Kind > 6 ||
+        if (annotation.Kind > AnnotationKind.Sticker ||
             !double.IsFinite(annotation.X0) || !double.IsFinite(annotation.Y0) ||
             !double.IsFinite(annotation.X1) || !double.IsFinite(annotation.Y1) ||
             !double.IsFinite(annotation.Size) || annotation.Size < 0 ||

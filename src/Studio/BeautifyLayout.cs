@@ -45,9 +45,9 @@ public static class BeautifyLayout
         ArgumentNullException.ThrowIfNull(style);
 
         var dipToPx = imageDpi > 0 ? imageDpi / 96.0 : 1.0;
-        var padding = StudioStyle.Clamp(style.PaddingDip, 0, 96, StudioStyle.Default.PaddingDip);
-        var radiusDip = StudioStyle.Clamp(style.RadiusDip, 0, 32, StudioStyle.Default.RadiusDip);
-        var elevation = StudioStyle.Clamp(style.ElevationDip, 0, 80, StudioStyle.Default.ElevationDip);
+        var padding = StudioStyle.Clamp(style.PaddingDip, StudioStyle.MinPaddingDip, StudioStyle.MaxPaddingDip, StudioStyle.Default.PaddingDip);
+        var radiusDip = StudioStyle.Clamp(style.RadiusDip, StudioStyle.MinRadiusDip, StudioStyle.MaxRadiusDip, StudioStyle.Default.RadiusDip);
+        var elevation = StudioStyle.Clamp(style.ElevationDip, StudioStyle.MinElevationDip, StudioStyle.MaxElevationDip, StudioStyle.Default.ElevationDip);
         // With a zero uniform padding, no horizontal extra is added either.
         var horizontalPad = padding > 0 ? padding + HorizontalExtraDip : 0;
 

@@ -247,7 +247,7 @@ public static class ProjectFile
                 !version.TryGetInt32(out var value) || value != Version)
                 return null;
             var marks = new List<(PixelRect Rect, RedactMode Mode)>();
-            foreach (var item in Items(document.RootElement, "marks").Take(2_000))
+            foreach (var item in Items(document.RootElement, "marks").Take(StudioDocument.MaxMarkCount))
             {
                 if (Int(item, "x") is not { } x || Int(item, "y") is not { } y ||
                     Int(item, "w") is not { } width || Int(item, "h") is not { } height ||
@@ -255,7 +255,7 @@ public static class ProjectFile
                 if (width > 0 && height > 0) marks.Add((new(x, y, width, height), mode));
             }
             var annotations = new List<Annotation>();
-            foreach (var item in Items(document.RootElement, "annotations").Take(MaxStickers))
+            foreach (var item in Items(document.RootElement, "annotations").Take(AnnotationMath.MaxCount))
                 if (ReadAnnotation(item) is { } annotation) annotations.Add(annotation);
             PixelRect crop = document.RootElement.TryGetProperty("crop", out var source) && source.ValueKind == JsonValueKind.Object &&
                 Int(source, "x") is { } cropX && Int(source, "y") is { } cropY &&
@@ -407,7 +407,7 @@ public static class ProjectFile
             !item.TryGetProperty("colour", out var colourElement) || colourElement.ValueKind != JsonValueKind.Number ||
             !colourElement.TryGetUInt32(out var colour) ||
             !item.TryGetProperty("text", out var text) || text.ValueKind != JsonValueKind.String ||
-            text.GetString()!.Length > 200 || Int(item, "options") is not { } options || options is < 0 or > 511 ||
+            text.GetString()!.Length > AnnotationMath.MaxTextLength || Int(item, "options") is not { } options || options is < 0 or > 511 ||
             Int(item, "level") is not { } level)
             return null;
         var function = new Annotation(0, kind, x0, y0, x1, y1,

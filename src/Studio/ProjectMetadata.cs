@@ -53,10 +53,10 @@ public sealed record ProjectMetadata(
     public void ApplyTo(StudioDocument document)
     {
         ArgumentNullException.ThrowIfNull(document);
-        var marks = Marks.Take(2000).Select(mark => document.CreateMark(mark.Rect, mark.Mode))
+        var marks = Marks.Take(StudioDocument.MaxMarkCount).Select(mark => document.CreateMark(mark.Rect, mark.Mode))
             .Where(mark => !mark.Rect.IsEmpty).ToImmutableArray();
         if (marks.Length > 0) document.Commit(marks, OpenTitle);
-        var annotations = Annotations.Take(100).Select(document.CreateAnnotation).OfType<Annotation>().ToImmutableArray();
+        var annotations = Annotations.Take(AnnotationMath.MaxCount).Select(document.CreateAnnotation).OfType<Annotation>().ToImmutableArray();
         if (annotations.Length > 0) document.Commit(annotations, OpenTitle);
         if (!Crop.IsEmpty) document.CommitCrop(Crop, OpenTitle);
     }

@@ -232,7 +232,7 @@ public sealed class StudioDocument : IDisposable
     public bool Commit(ImmutableArray<Annotation> annotations, string title)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        return (annotations.IsDefault || annotations.Length <= 100) &&
+        return (annotations.IsDefault || annotations.Length <= AnnotationMath.MaxCount) &&
                _history.Commit(_history.Current, annotations, title);
     }
 

@@ -19,7 +19,7 @@ public static class TranslateLayout
     /// that <paramref name="existing"/> annotations already use.</summary>
     public static int Fit(int existing, int blocks)
     {
-        return Math.Max(0, Math.Min(Math.Min(MaxBlocks, blocks), (100 - existing) / 2));
+        return Math.Max(0, Math.Min(Math.Min(MaxBlocks, blocks), (AnnotationMath.MaxCount - existing) / 2));
     }
 
     /// <summary>The lines gathered into blocks — consecutive lines of a similar font size
