@@ -63,7 +63,7 @@ public static class AiTransform
     /// <summary>The operations' contract text, read from a resource embedded at build time.</summary>
     internal static ReadOnlyMemory<byte> OperationsFile => EmbeddedOperations.Value;
 
-    private static readonly AiReply NoReply = new(AiStatus.Unavailable, null, null, null, null, null, null, null, null, null, null, null);
+    private static readonly AiReply NoReply = new(AiStatus.Unavailable);
 
     private static readonly Lazy<byte[]> EmbeddedOperations = new(() =>
     {
@@ -327,13 +327,13 @@ public static class AiTransform
         }
         foreach (var (text, row) in rows)
         {
-            var words1 = WordCount(text); var escaped = EscapedLength(text);
-            if (words1 > MaxWords || text.Length > MaxRestoredCharacters || overhead + escaped > MaxBodyBytes) return null;
-            if (texts.Count > 0 && (words + words1 > MaxWords || characters + 1 + text.Length > MaxRestoredCharacters ||
+            var lineWords = WordCount(text); var escaped = EscapedLength(text);
+            if (lineWords > MaxWords || text.Length > MaxRestoredCharacters || overhead + escaped > MaxBodyBytes) return null;
+            if (texts.Count > 0 && (words + lineWords > MaxWords || characters + 1 + text.Length > MaxRestoredCharacters ||
                                     bytes + 2 + escaped > MaxBodyBytes)) Flush();
             var joiner = texts.Count > 0 ? 1 : 0;
             texts.Add(text); sent.Add(row);
-            words += words1; characters += joiner + text.Length; bytes += 2 * joiner + escaped;
+            words += lineWords; characters += joiner + text.Length; bytes += 2 * joiner + escaped;
         }
         Flush();
         return chunks;
@@ -412,7 +412,7 @@ public static class AiTransform
             429 => AiStatus.RateLimited,
             _ => AiStatus.Unavailable,
         };
-        if (status != AiStatus.Ok) return new AiReply(status, null, null, null, null, null, null, null, null, null, null, null);
+        if (status != AiStatus.Ok) return new AiReply(status);
         if (body.Length > MaxReplyBytes) return NoReply;
 
         try
@@ -422,8 +422,8 @@ public static class AiTransform
             if (!envelope) return ReadOperation(op, root);
 
             if (root.ValueKind != JsonValueKind.Object || root.EnumerateObject().Count() != 4 ||
-                !root.TryGetProperty("status", out var status2) || status2.ValueKind != JsonValueKind.String ||
-                status2.GetString() != "ok" || !root.TryGetProperty("body", out var content) ||
+                !root.TryGetProperty("status", out var envelopeStatus) || envelopeStatus.ValueKind != JsonValueKind.String ||
+                envelopeStatus.GetString() != "ok" || !root.TryGetProperty("body", out var content) ||
                 !root.TryGetProperty("credits_deducted", out var charged) ||
                 charged.ValueKind != JsonValueKind.Number || !charged.TryGetInt32(out var cost) ||
                 cost is < 1 or > 3 ||
@@ -446,15 +446,13 @@ public static class AiTransform
                 return ReadTable(root);
 
             case AiOp.Code:
-                var text = Pair(root, "language", MaxLanguageCharacters, "code", MaxCodeCharacters);
-                return text is { } code
-                    ? new AiReply(AiStatus.Ok, null, code.Schema, code.Text, null, null, null, null, null, null, null, null)
+                return Pair(root, "language", MaxLanguageCharacters, "code", MaxCodeCharacters) is { } code
+                    ? new AiReply(AiStatus.Ok, Language: code.First, Code: code.Second)
                     : NoReply;
 
             case AiOp.Rule:
-                var label = Pair(root, "label", MaxLabelCharacters, "pattern", MaxPatternCharacters);
-                return label is { } rule
-                    ? new AiReply(AiStatus.Ok, null, null, null, rule.Schema, rule.Text, null, null, null, null, null, null)
+                return Pair(root, "label", MaxLabelCharacters, "pattern", MaxPatternCharacters) is { } rule
+                    ? new AiReply(AiStatus.Ok, Label: rule.First, Pattern: rule.Second)
                     : NoReply;
 
             case AiOp.Summary:
@@ -464,7 +462,7 @@ public static class AiTransform
                 return root.ValueKind == JsonValueKind.Object && root.EnumerateObject().Count() == 1 &&
                     root.TryGetProperty("text", out var restored) && restored.ValueKind == JsonValueKind.String &&
                     restored.GetString() is { Length: <= MaxRestoredCharacters } restoredText
-                        ? new AiReply(AiStatus.Ok, null, null, null, null, null, null, null, restoredText, null, null, null)
+                        ? new AiReply(AiStatus.Ok, Text: restoredText)
                         : NoReply;
 
             case AiOp.Translate:
@@ -488,7 +486,7 @@ public static class AiTransform
                 return NoReply;
             translated.Add(text);
         }
-        return new AiReply(AiStatus.Ok, null, null, null, null, null, null, null, null, null, null, translated);
+        return new AiReply(AiStatus.Ok, Lines: translated);
     }
 
     private static AiReply ReadSummary(JsonElement root)
@@ -507,7 +505,7 @@ public static class AiTransform
                 return NoReply;
             points.Add(text);
         }
-        return new AiReply(AiStatus.Ok, null, null, null, null, null, summary, points, null, null, null, null);
+        return new AiReply(AiStatus.Ok, Summary: summary, Points: points);
     }
 
     /// <summary>The table as TSV: cell text whose first character could act as a spreadsheet formula is made
@@ -528,10 +526,10 @@ public static class AiTransform
                 var spaced = false;
                 foreach (var c in cell)
                 {
-                    var break0 = c is '\t' or '\n' or '\v' or '\f' or '\r' or '\u0085' or '\u2028' or '\u2029';
-                    if (!break0) table.Append(c);
+                    var isBreak = c is '\t' or '\n' or '\v' or '\f' or '\r' or '\u0085' or '\u2028' or '\u2029';
+                    if (!isBreak) table.Append(c);
                     else if (!spaced) table.Append(' ');
-                    spaced = break0;
+                    spaced = isBreak;
                 }
             }
             table.Append("\r\n");
@@ -573,10 +571,10 @@ public static class AiTransform
         var text = new StringBuilder(cell.Length); var spaced = false;
         foreach (var c in cell)
         {
-            var break0 = c is '\t' or '\n' or '\v' or '\f' or '\r' or '\u0085' or '\u2028' or '\u2029';
-            if (!break0) text.Append(c == '|' ? "\\" : string.Empty).Append(c);
+            var isBreak = c is '\t' or '\n' or '\v' or '\f' or '\r' or '\u0085' or '\u2028' or '\u2029';
+            if (!isBreak) text.Append(c == '|' ? "\\" : string.Empty).Append(c);
             else if (!spaced) text.Append(' ');
-            spaced = break0;
+            spaced = isBreak;
         }
         return text.ToString();
     }
@@ -669,7 +667,7 @@ public static class AiTransform
                 (_, line, index) => sent[line].Words[index].Hidden,
                 _ => Hidden,
                 originX)
-            .Select(line => (line.Item2.Normalize(NormalizationForm.FormC), sent[line.Item1]))
+            .Select(line => (line.Text.Normalize(NormalizationForm.FormC), sent[line.Line]))
             .ToList();
     }
 
@@ -785,14 +783,14 @@ public static class AiTransform
 
     private static CanonicalWord Cover(string token, List<CanonicalWord> words, int first, int last)
     {
-        var box = words[first].Box; var text = words[first].First; var end = words[first].Last;
+        var box = words[first].Box; var start = words[first].First; var end = words[first].Last;
         for (var index = first + 1; index <= last; index++)
         {
             box = box.Union(words[index].Box);
-            text = Math.Min(text, words[index].First);
+            start = Math.Min(start, words[index].First);
             end = Math.Max(end, words[index].Last);
         }
-        return new CanonicalWord(token, box, text, end, false);
+        return new CanonicalWord(token, box, start, end, false);
     }
 
     /// <summary>Longest common subsequence of a line's folded sent words and returned tokens, as pairs of
@@ -860,13 +858,13 @@ public static class AiTransform
             result.Add(cells);
         }
 
-        return new AiReply(AiStatus.Ok, result, null, null, null, null, null, null, null, null, null, null);
+        return new AiReply(AiStatus.Ok, Rows: result);
     }
 
     /// <summary>The shared two-string shape: an object of at most two string properties holding
     /// <paramref name="first"/> and <paramref name="second"/> within their bounds — Rule's label and
     /// pattern, Code's language and code.</summary>
-    private static (string Schema, string Text)? Pair(
+    private static (string First, string Second)? Pair(
         JsonElement root, string first, int firstMax, string second, int secondMax)
     {
         if (root.ValueKind != JsonValueKind.Object) return null;
@@ -974,13 +972,13 @@ public static class AiTransform
                 break;
 
             case 401 or 403:
-                return new AiReply(AiStatus.KeyRejected, null, null, null, null, null, null, null, null, null, null, null);
+                return new AiReply(AiStatus.KeyRejected);
 
             case 429:
-                return new AiReply(AiStatus.RateLimited, null, null, null, null, null, null, null, null, null, null, null);
+                return new AiReply(AiStatus.RateLimited);
 
             default:
-                return new AiReply(AiStatus.Unavailable, null, null, null, null, null, null, null, null, null, null, null);
+                return new AiReply(AiStatus.Unavailable);
         }
 
         if (body.Length > MaxByokReplyBytes) return NoReply;
@@ -994,8 +992,8 @@ public static class AiTransform
             {
                 switch (root.GetProperty("stop_reason").GetString())
                 {
-                    case "refusal": return new AiReply(AiStatus.Refused, null, null, null, null, null, null, null, null, null, null, null);
-                    case "max_tokens": return new AiReply(AiStatus.TooLarge, null, null, null, null, null, null, null, null, null, null, null);
+                    case "refusal": return new AiReply(AiStatus.Refused);
+                    case "max_tokens": return new AiReply(AiStatus.TooLarge);
                     case "end_turn": // accepted; any other or missing value is never guessed
                         var block = root.GetProperty("content").EnumerateArray().FirstOrDefault(block =>
                             block.ValueKind == JsonValueKind.Object && block.TryGetProperty("type", out var type) && type.ValueEquals("text"));
@@ -1008,11 +1006,11 @@ public static class AiTransform
                 var choice = root.GetProperty("choices")[0];
                 var message = choice.GetProperty("message");
                 if (message.TryGetProperty("refusal", out var refusal) && refusal.ValueKind != JsonValueKind.Null)
-                    return new AiReply(AiStatus.Refused, null, null, null, null, null, null, null, null, null, null, null);
+                    return new AiReply(AiStatus.Refused);
                 switch (choice.GetProperty("finish_reason").GetString())
                 {
-                    case "content_filter": return new AiReply(AiStatus.Refused, null, null, null, null, null, null, null, null, null, null, null);
-                    case "length": return new AiReply(AiStatus.TooLarge, null, null, null, null, null, null, null, null, null, null, null);
+                    case "content_filter": return new AiReply(AiStatus.Refused);
+                    case "length": return new AiReply(AiStatus.TooLarge);
                     case "stop": // accepted
                         json = message.GetProperty("content").GetString();
                         break;
