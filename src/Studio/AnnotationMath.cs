@@ -86,17 +86,17 @@ public static class AnnotationMath
             handleY = (y0 + y1) / 2 + ny * d;
         }
 
-        var headWidth = HeadLength * size * unit;
+        var headLength = HeadLength * size * unit;
         var headHalf = HeadHalfWidth * size * unit;
 
         var (ax, ay) = Direction(x1 - handleX, y1 - handleY, dx, dy, chord, 1);
-        var baseX = x1 - ax * headWidth;
-        var baseY = y1 - ay * headWidth;
+        var baseX = x1 - ax * headLength;
+        var baseY = y1 - ay * headLength;
 
         var result = new ArrowGeometry(
             x0, y0, handleX, handleY,
             x1, y1,
-            x1 - ax * ShaftStop * headWidth, y1 - ay * ShaftStop * headWidth,
+            x1 - ax * ShaftStop * headLength, y1 - ay * ShaftStop * headLength,
             baseX - ay * headHalf, baseY + ax * headHalf,
             baseX + ay * headHalf, baseY - ax * headHalf,
             ShaftWidth * size * unit);
@@ -118,9 +118,9 @@ public static class AnnotationMath
         var (bx, by) = Direction(x0 - handleX, y0 - handleY, -dx, -dy, chord, -1);
         var other = new ArrowGeometry(
             x1, y1, handleX, handleY, x0, y0,
-            x0 - bx * ShaftStop * headWidth, y0 - by * ShaftStop * headWidth,
-            x0 - bx * headWidth - by * headHalf, y0 - by * headWidth + bx * headHalf,
-            x0 - bx * headWidth + by * headHalf, y0 - by * headWidth - bx * headHalf,
+            x0 - bx * ShaftStop * headLength, y0 - by * ShaftStop * headLength,
+            x0 - bx * headLength - by * headHalf, y0 - by * headLength + bx * headHalf,
+            x0 - bx * headLength + by * headHalf, y0 - by * headLength - bx * headHalf,
             result.Stroke);
         var fromLimit = head ? 0 : 1 - Trim(other, handle);
 
@@ -248,7 +248,7 @@ public static class AnnotationMath
         else if (annotation.Kind == AnnotationKind.Sticker)
         {
             size = Math.Clamp(size, MinStickerSize, MaxStickerSize);
-            level = annotation.Level is >= 20 and <= MaxCount ? annotation.Level : MaxCount;
+            level = annotation.Level is >= 20 and <= 100 ? annotation.Level : 100;
             angle = double.IsFinite(annotation.Angle)
                 ? (Math.Round(annotation.Angle / 15) % 24 + 24) % 24 * 15
                 : 0;

@@ -201,17 +201,16 @@ public static class BeautifyLayout
         }
 
         // The minimum side never exceeds the image itself.
-        var min = Math.Min(minSide, imageWidth);
-        var minBottom = Math.Min(minSide, imageHeight);
-        var h = min;
+        var minWidth = Math.Min(minSide, imageWidth);
+        var minHeight = Math.Min(minSide, imageHeight);
         var x0 = box.X;
         var y0 = box.Y;
         var x1 = box.Right;
         var y1 = box.Bottom;
-        if (handle is 0 or 6 or 7) x0 = Math.Clamp(x0 + dx, 0, Math.Max(0, x1 - h));
-        if (handle is 2 or 3 or 4) x1 = Math.Clamp(x1 + dx, Math.Min(imageWidth, x0 + h), imageWidth);
-        if (handle is 0 or 1 or 2) y0 = Math.Clamp(y0 + dy, 0, Math.Max(0, y1 - minBottom));
-        if (handle is 4 or 5 or 6) y1 = Math.Clamp(y1 + dy, Math.Min(imageHeight, y0 + minBottom), imageHeight);
+        if (handle is 0 or 6 or 7) x0 = Math.Clamp(x0 + dx, 0, Math.Max(0, x1 - minWidth));
+        if (handle is 2 or 3 or 4) x1 = Math.Clamp(x1 + dx, Math.Min(imageWidth, x0 + minWidth), imageWidth);
+        if (handle is 0 or 1 or 2) y0 = Math.Clamp(y0 + dy, 0, Math.Max(0, y1 - minHeight));
+        if (handle is 4 or 5 or 6) y1 = Math.Clamp(y1 + dy, Math.Min(imageHeight, y0 + minHeight), imageHeight);
         return new PixelRect(x0, y0, x1 - x0, y1 - y0);
     }
 

@@ -75,9 +75,9 @@ public static class PageSlicer
         var minimum = Math.Max(low, target - SearchWindow);
         var maximum = Math.Min(high, target + SearchWindow);
         var found = -1;
-        for (var overview = 0; overview <= SearchWindow; overview++)
+        for (var distance = 0; distance <= SearchWindow; distance++)
         {
-            foreach (var candidate in overview == 0 ? (int[])[target] : [target - overview, target + overview])
+            foreach (var candidate in distance == 0 ? (int[])[target] : [target - distance, target + distance])
             {
                 if (candidate < minimum || candidate > maximum || !InBand(text, candidate, low, high))
                     continue;

@@ -410,11 +410,10 @@ public static class ProjectFile
             text.GetString()!.Length > AnnotationMath.MaxTextLength || Int(item, "options") is not { } options || options is < 0 or > 511 ||
             Int(item, "level") is not { } level)
             return null;
-        var function = new Annotation(0, kind, x0, y0, x1, y1,
+        return new Annotation(0, kind, x0, y0, x1, y1,
             new((byte)(colour >> 24), (byte)(colour >> 16), (byte)(colour >> 8), (byte)colour), size, unit,
             text.GetString()!, (AnnotationOptions)options, level,
             Real(item, "cx") ?? double.NaN, Real(item, "cy") ?? double.NaN, Real(item, "angle") ?? 0);
-        return function;
     }
 
     private static IEnumerable<JsonElement> Items(JsonElement root, string field) =>

@@ -1,3 +1,5 @@
+using System.Collections.Immutable;
+
 namespace CalsaZa.Core.Studio;
 
 /// <summary>
@@ -10,6 +12,5 @@ public sealed record RedactedImage(
     int Height,
     double Dpi)
 {
-    public System.Collections.Immutable.ImmutableArray<global::CalsaZa.Core.Studio.Annotation> Annotations { get; init; } =
-        System.Collections.Immutable.ImmutableArray<global::CalsaZa.Core.Studio.Annotation>.Empty;
+    public ImmutableArray<Annotation> Annotations { get; init; } = ImmutableArray<Annotation>.Empty;
 }

@@ -335,9 +335,9 @@ public sealed class StudioDocument : IDisposable
     {
         // Raw again, then every committed mark in order.
         _source.CopyTo(Redacted, 0);
-        foreach (var rect in _history.Current)
+        foreach (var mark in _history.Current)
         {
-            Redactor.Apply(Redacted, Width, Height, Width * 4, rect);
+            Redactor.Apply(Redacted, Width, Height, Width * 4, mark);
         }
 
         ++Rebuilds;

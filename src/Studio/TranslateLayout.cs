@@ -146,9 +146,8 @@ public static class TranslateLayout
         {
             return null;
         }
-        Span<int> c = counts;
-        return new Rgba(Channel(c.Slice(512, 256), total), Channel(c.Slice(256, 256), total),
-            Channel(c.Slice(0, 256), total), 255);
+        return new Rgba(Channel(counts.Slice(512, 256), total), Channel(counts.Slice(256, 256), total),
+            Channel(counts.Slice(0, 256), total), 255);
     }
 
     private static byte Channel(ReadOnlySpan<int> counts, int total)
