@@ -162,7 +162,7 @@ public static class Redactor
                 }
 
                 var count = (long)(px1 - px0) * (py1 - py0);
-                var noise = ((Span<byte>)mark.Noise).Slice((cy * cellsX + cx) * Channels, Channels);
+                var noise = mark.Noise.AsSpan((cy * cellsX + cx) * Channels, Channels);
                 var b = Shade(sums[0], count, noise[0]);
                 var g = Shade(sums[1], count, noise[1]);
                 var r = Shade(sums[2], count, noise[2]);

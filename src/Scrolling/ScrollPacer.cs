@@ -20,10 +20,6 @@ public sealed class ScrollPacer
     public static readonly TimeSpan Attribution = TimeSpan.FromMilliseconds(300);
     public static readonly TimeSpan Hold = TimeSpan.FromMilliseconds(1000);
 
-    public ScrollPacer()
-    {
-    }
-
     public int Notches { get; private set; } = 1;
     public bool InjectionProven { get; private set; }
     public bool IsWaiting { get; private set; }

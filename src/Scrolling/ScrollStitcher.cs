@@ -61,9 +61,9 @@ public sealed class ScrollStitcher : IDisposable
         }
 
         ShiftEstimate estimate = _estimator.Push(_current, _reference, _stride, _predicted);
-        long ms = Stopwatch.GetTimestamp() - t0;
+        long ticks = Stopwatch.GetTimestamp() - t0;
         if (!estimate.Valid || _written - (_y + estimate.Dy) < 0)
-            return new(false, 0, Height, Capped, ms, estimate.Lost);
+            return new(false, 0, Height, Capped, ticks, estimate.Lost);
 
         _estimator.Accept();
         if (estimate.Dy > 0) _predicted = estimate.Dy;
@@ -71,7 +71,7 @@ public sealed class ScrollStitcher : IDisposable
         _y += estimate.Dy;
         Commit(_current, _height - Defer());
         Swap();
-        return new(true, estimate.Dy, Height, Capped, ms, false);
+        return new(true, estimate.Dy, Height, Capped, ticks, false);
     }
 
     public unsafe void Finish()
@@ -172,14 +172,14 @@ internal sealed class StickyDetector
 
     private unsafe bool RowStatic(byte* a, byte* b, int stride, int y)
     {
-        uint* x = (uint*)(a + (long)y * stride);
-        uint* z = (uint*)(b + (long)y * stride);
+        uint* rowA = (uint*)(a + (long)y * stride);
+        uint* rowB = (uint*)(b + (long)y * stride);
         long difference = 0;
         int pixels = 0;
         for (int i = 0; i < _width; i += 4)
         {
-            uint p = x[i];
-            uint q = z[i];
+            uint p = rowA[i];
+            uint q = rowB[i];
             int lumaA = (int)(p & 255) + ((int)(p >>> 8 & 255) << 1) + (int)(p >>> 16 & 255);
             int lumaB = (int)(q & 255) + ((int)(q >>> 8 & 255) << 1) + (int)(q >>> 16 & 255);
             difference += Math.Abs(lumaA - lumaB);

@@ -24,9 +24,9 @@ internal sealed class ShiftEstimator {
     // The "a" arrays hold the reference, the "b" arrays the most recently extracted frame; they swap in
     // Accept. The mask-weighted views for one match live in the scratch buffers below.
     private float[] _fa, _fb, _ra, _rb, _qa, _qb, _ca, _cb, _cra, _crb, _cqa, _cqb;
-    private readonly float[] _ma, _mb, _mra, _mrb, _mqa, _mqb, _v;
-    private readonly float[] _mca, _mcb, _mcra, _mcrb, _mcqa, _mcqb, _cv;
-    private readonly float[] _u = new float[Bands];
+    private readonly float[] _ma, _mb, _mra, _mrb, _mqa, _mqb, _rowMask;
+    private readonly float[] _mca, _mcb, _mcra, _mcrb, _mcqa, _mcqb, _coarseMask;
+    private readonly float[] _bandMask = new float[Bands];
     private readonly int[] _changedRows = new int[Bands];
     private readonly double[] _coarseScore;
     private readonly int[] _peakC = new int[Peaks];
@@ -60,14 +60,14 @@ internal sealed class ShiftEstimator {
         _mb = new float[height * Bands];
         _ra = new float[height]; _rb = new float[height]; _qa = new float[height]; _qb = new float[height];
         _mra = new float[height]; _mrb = new float[height]; _mqa = new float[height]; _mqb = new float[height];
-        _v = new float[height];
+        _rowMask = new float[height];
         _ca = new float[_ch * Bands];
         _cb = new float[_ch * Bands];
         _mca = new float[_ch * Bands];
         _mcb = new float[_ch * Bands];
         _cra = new float[_ch]; _crb = new float[_ch]; _cqa = new float[_ch]; _cqb = new float[_ch];
         _mcra = new float[_ch]; _mcrb = new float[_ch]; _mcqa = new float[_ch]; _mcqb = new float[_ch];
-        _cv = new float[_ch];
+        _coarseMask = new float[_ch];
         _coarseScore = new double[2 * _ch + 3];
     }
 
@@ -212,46 +212,46 @@ internal sealed class ShiftEstimator {
         _bands = 0;
         for (int b = 0; b < Bands; b++) {
             bool keep = compared ? _changedRows[b] > rowDifferingFloor : _changedRows[b] > 0;
-            _u[b] = keep ? 1f : 0f;
+            _bandMask[b] = keep ? 1f : 0f;
             _bands += keep ? 1 : 0;
         }
-        int n2 = 0;
+        int changed = 0;
         for (int y = 0; y < _h; y++) {
             int differs = 0;
             for (int b = 0; b < Bands; b++) {
-                if (_u[b] != 0 && MathF.Abs(_fa[y * Bands + b] - _fb[y * Bands + b] + level) > Tolerance) {
+                if (_bandMask[b] != 0 && MathF.Abs(_fa[y * Bands + b] - _fb[y * Bands + b] + level) > Tolerance) {
                     differs++;
                 }
             }
             bool edge = y < edgeRows || y >= _h - edgeRows;
             float keep = _bands != 0 && differs > (edge ? EdgeChangedBands : 0) ? 1f : 0f;
-            n2 += (int)keep;
-            _v[y] = keep;
+            changed += (int)keep;
+            _rowMask[y] = keep;
             // Mask-weighted, mean-centred copies for this match.
-            float sr = 0, sq = 0, sra = 0, srb = 0;
+            float sumA = 0, sumB = 0, squaresA = 0, squaresB = 0;
             for (int b = 0; b < Bands; b++) {
-                float w = keep * _u[b];
-                float a = w * _fa[y * Bands + b], q = w * _fb[y * Bands + b];
-                _ma[y * Bands + b] = a; _mb[y * Bands + b] = q;
-                sr += a; sq += q; sra += a * a; srb += q * q;
+                float w = keep * _bandMask[b];
+                float va = w * _fa[y * Bands + b], vb = w * _fb[y * Bands + b];
+                _ma[y * Bands + b] = va; _mb[y * Bands + b] = vb;
+                sumA += va; sumB += vb; squaresA += va * va; squaresB += vb * vb;
             }
-            _mra[y] = sr; _mrb[y] = sq; _mqa[y] = sra; _mqb[y] = srb;
+            _mra[y] = sumA; _mrb[y] = sumB; _mqa[y] = squaresA; _mqb[y] = squaresB;
         }
         for (int y = 0; y < _ch; y++) {
             int t = y * Coarse;
-            float w = _v[t] * _v[t + 1] * _v[t + 2] * _v[t + 3];
-            _cv[y] = w;
-            float sr = 0, sq = 0, sra = 0, srb = 0;
+            float w = _rowMask[t] * _rowMask[t + 1] * _rowMask[t + 2] * _rowMask[t + 3];
+            _coarseMask[y] = w;
+            float sumA = 0, sumB = 0, squaresA = 0, squaresB = 0;
             for (int b = 0; b < Bands; b++) {
-                float wv = w * _u[b];
-                float a = wv * _ca[y * Bands + b], q = wv * _cb[y * Bands + b];
-                _mca[y * Bands + b] = a; _mcb[y * Bands + b] = q;
-                sr += a; sq += q; sra += a * a; srb += q * q;
+                float wv = w * _bandMask[b];
+                float va = wv * _ca[y * Bands + b], vb = wv * _cb[y * Bands + b];
+                _mca[y * Bands + b] = va; _mcb[y * Bands + b] = vb;
+                sumA += va; sumB += vb; squaresA += va * va; squaresB += vb * vb;
             }
-            _mcra[y] = sr; _mcrb[y] = sq; _mcqa[y] = sra; _mcqb[y] = srb;
+            _mcra[y] = sumA; _mcrb[y] = sumB; _mcqa[y] = squaresA; _mcqb[y] = squaresB;
         }
 
-        return n2;
+        return changed;
     }
 
     /// <summary>
@@ -261,13 +261,13 @@ internal sealed class ShiftEstimator {
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
     private unsafe ShiftEstimate Match(int maxDy, int minOverlap, int predicted) {
-        fixed (float* pa = _ma, pb = _mb, ra_ = _mra, rb_ = _mrb, qa_ = _mqa, qb_ = _mqb, pv = _v)
-        fixed (float* pca = _mca, pcb = _mcb, cra_ = _mcra, crb_ = _mcrb, cqa_ = _mcqa, cqb_ = _mcqb, cv = _cv) {
+        fixed (float* pa = _ma, pb = _mb, ra = _mra, rb = _mrb, qa = _mqa, qb = _mqb, pv = _rowMask)
+        fixed (float* pca = _mca, pcb = _mcb, cra = _mcra, crb = _mcrb, cqa = _mcqa, cqb = _mcqb, cv = _coarseMask) {
             int maxCoarseDy = (int)Math.Ceiling(maxDy / (double)Coarse);
             int minCoarseOverlap = Math.Max(2, minOverlap / Coarse);
             int candidateCount = maxCoarseDy + 1;
             for (int d = 0; d < candidateCount; d++) {
-                _coarseScore[d] = Ncc(pca, pcb, cra_, cqa_, crb_, cqb_, cv, _ch, d, minCoarseOverlap);
+                _coarseScore[d] = Ncc(pca, pcb, cra, cqa, crb, cqb, cv, _ch, d, minCoarseOverlap);
             }
             int peakCount = 0;
             for (int d = 0; d < candidateCount; d++) {
@@ -308,7 +308,7 @@ internal sealed class ShiftEstimator {
                 }
                 // Search the fine rows around the coarse estimate.
                 for (int f = Math.Max(0, coarse * Coarse - 3); f <= Math.Min(maxDy, coarse * Coarse + 3); f++) {
-                    double p = Ncc(pa, pb, ra_, qa_, rb_, qb_, pv, _h, f, minOverlap);
+                    double p = Ncc(pa, pb, ra, qa, rb, qb, pv, _h, f, minOverlap);
                     if (!double.IsNaN(p) && p > _refS[i]) {
                         _refS[i] = p;
                         _refD[i] = f;
@@ -323,9 +323,9 @@ internal sealed class ShiftEstimator {
                     best = i;
                     continue;
                 }
-                double earlier = _refSad[i] - _refSad[best];
-                bool tie = Math.Abs(earlier) <= TieResidual;
-                if (earlier < 0 && !tie) {
+                double difference = _refSad[i] - _refSad[best];
+                bool tie = Math.Abs(difference) <= TieResidual;
+                if (difference < 0 && !tie) {
                     best = i;
                 } else if (tie && predicted != int.MinValue && Math.Abs(_refD[i] - predicted) < Math.Abs(_refD[best] - predicted)) {
                     best = i;
@@ -363,8 +363,8 @@ internal sealed class ShiftEstimator {
                 return new ShiftEstimate(false, 0, peak, score, 0);
             }
 
-            double neighbourA = peak > 0 ? Ncc(pa, pb, ra_, qa_, rb_, qb_, pv, _h, peak - 1, minOverlap) : double.NaN;
-            double neighbourB = peak < maxDy ? Ncc(pa, pb, ra_, qa_, rb_, qb_, pv, _h, peak + 1, minOverlap) : double.NaN;
+            double neighbourA = peak > 0 ? Ncc(pa, pb, ra, qa, rb, qb, pv, _h, peak - 1, minOverlap) : double.NaN;
+            double neighbourB = peak < maxDy ? Ncc(pa, pb, ra, qa, rb, qb, pv, _h, peak + 1, minOverlap) : double.NaN;
             double fineDy = peak;
             if (!double.IsNaN(neighbourA) && !double.IsNaN(neighbourB)) {
                 double curvature = neighbourA - 2 * score + neighbourB;
@@ -394,13 +394,13 @@ internal sealed class ShiftEstimator {
         ulong sum = 0;
         long compared = 0;
         for (int y = 0; y < overlap; y += SadRowStep) {
-            if (_v[y] == 0 || _v[y + d] == 0) {
+            if (_rowMask[y] == 0 || _rowMask[y + d] == 0) {
                 continue;
             }
             byte* refRow = _refPixels + (y + d) * _stride;
             byte* curRow = _curPixels + y * _stride;
             for (int b = 0; b < Bands; b++) {
-                if (_u[b] == 0) {
+                if (_bandMask[b] == 0) {
                     continue;
                 }
                 sum += RowSad(refRow + b * bandBytes + shift + dx * 4, curRow + b * bandBytes + shift, span);
@@ -424,7 +424,7 @@ internal sealed class ShiftEstimator {
         }
         if (_simd != 0 && Sse2.IsSupported) {
             var acc = Vector128<ulong>.Zero;
-            for (; i <= n - Bands; i += Bands) {
+            for (; i <= n - 16; i += 16) {
                 acc += Sse2.SumAbsoluteDifferences(Sse2.LoadVector128(a + i), Sse2.LoadVector128(b + i)).AsUInt64();
             }
             sum += acc.GetElement(0) + acc.GetElement(1);
@@ -460,8 +460,8 @@ internal sealed class ShiftEstimator {
             return 0;
         }
 
-        double z = Dot(fa + d * Bands, fb, overlap * Bands);
-        return (z - sumA * sumB / n) / Math.Sqrt(da * db);
+        double cross = Dot(fa + d * Bands, fb, overlap * Bands);
+        return (cross - sumA * sumB / n) / Math.Sqrt(da * db);
     }
 
     /// <summary>Unmasked elementwise dot product.</summary>
@@ -473,13 +473,13 @@ internal sealed class ShiftEstimator {
             var acc = Vector256<float>.Zero;
             var acc2 = Vector256<float>.Zero;
             if (Fma.IsSupported) {
-                for (; i <= n - Bands; i += Bands) {
+                for (; i <= n - 16; i += 16) {
                     acc = Fma.MultiplyAdd(Vector256.Load(a + i), Vector256.Load(b + i), acc);
                     acc2 = Fma.MultiplyAdd(Vector256.Load(a + i + 8), Vector256.Load(b + i + 8), acc2);
                 }
             }
             else {
-                for (; i <= n - Bands; i += Bands) {
+                for (; i <= n - 16; i += 16) {
                     acc += Vector256.Load(a + i) * Vector256.Load(b + i);
                     acc2 += Vector256.Load(a + i + 8) * Vector256.Load(b + i + 8);
                 }
@@ -490,9 +490,9 @@ internal sealed class ShiftEstimator {
         else if (_simd == 128) {
             var acc = Vector128<float>.Zero;
             var acc2 = Vector128<float>.Zero;
-            for (; i <= n - Bands / 2; i += Bands / 2) {
+            for (; i <= n - 8; i += 8) {
                 acc += Vector128.Load(a + i) * Vector128.Load(b + i);
-                acc2 += Vector128.Load(a + i + Bands / 4) * Vector128.Load(b + i + Bands / 4);
+                acc2 += Vector128.Load(a + i + 4) * Vector128.Load(b + i + 4);
             }
 
             sum = Vector128.Sum(acc + acc2);

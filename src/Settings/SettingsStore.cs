@@ -109,7 +109,7 @@ public sealed class SettingsStore
             {
                 return AppSettings.Default;
             }
-            var loaded = new AppSettings(ReadHotkey(root, HotkeyField, AppSettings.Default.AreaCaptureHotkey),
+            return new AppSettings(ReadHotkey(root, HotkeyField, AppSettings.Default.AreaCaptureHotkey),
                 ReadShutterSound(root), ReadHardwareTier(root))
             {
                 ScrollingCaptureHotkey = ReadHotkey(root, ScrollingHotkeyField, AppSettings.DefaultScrollingCaptureHotkey),
@@ -158,7 +158,6 @@ public sealed class SettingsStore
                 OcrPrimaryLanguages = ReadPrimaryLanguages(root),
                 SearchIndex = ReadBool(root, SearchIndexField, AppSettings.Default.SearchIndex)
             };
-            return loaded;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or JsonException or FormatException or InvalidOperationException)
