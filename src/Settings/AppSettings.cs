@@ -28,7 +28,7 @@ public sealed record AppSettings(
     public bool ShutterSound { get; init; } = ShutterSound;
 
     /// <summary>
-    /// Performance tier: Auto, Light, Full (see <c>HardwareTier.KnownNames</c>).
+    /// Performance tier: Auto, Light, Full (see <see cref="Diagnostics.HardwareTier"/>).
     /// <c>Auto</c> derives it from the detected machine profile; a specific
     /// tier persists that user choice.
     /// </summary>
@@ -46,7 +46,7 @@ public sealed record AppSettings(
     /// <summary>Copy immediately after capture (the default action).</summary>
     public bool AutoCopy { get; init; }
 
-    /// <summary>Default redaction tool: Solid, Blur, Pixelate, or Emoji.</summary>
+    /// <summary>Default redaction tool: Solid, Mosaic or Blur.</summary>
     public string DefaultRedaction { get; init; } = "Solid";
 
     public bool IdleTrim { get; init; } = true;
@@ -57,7 +57,7 @@ public sealed record AppSettings(
     /// <summary>Allow narrow, redacted snippets to be sent for optional cloud OCR.</summary><remarks>Never affects local OCR or clipboard behavior.</remarks>
     public bool CloudAi { get; init; }
 
-    /// <summary>Comma-separated custom share commands; %path and %dir are substituted.</summary>
+    /// <summary>'|'-separated custom share commands; %path and %dir are substituted.</summary>
     public string ShareTargets { get; init; } = "";
 
     /// <summary>OCR recognition language: "Auto" or an installed language tag.</summary>
